@@ -237,7 +237,7 @@ namespace VelroTor
                 FileStream f = null;
                 try
                 {
-                    f = File.OpenWrite(tempMsi);
+                    f = File.Create(tempMsi);
                     while (true)
                     {
                         // Copies in 1 MiB (1048576-byte) blocks. The loop stops on the first read
