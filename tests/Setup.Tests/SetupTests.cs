@@ -123,8 +123,10 @@ namespace VelroTor.Tests
         {
             Directory.CreateDirectory(Path.GetDirectoryName(package));
             File.WriteAllBytes(package, new byte[20000]);
+            List<string> texts = Answer();
             Launcher.EntryPoint.Invoke(null, null);
 
+            Assert.Empty(texts);
             AssertExtracted();
         }
 
