@@ -213,7 +213,15 @@ namespace VelroTor
             if (Directory.Exists(inSetupFolder) == false)
             {
                 // CreateDirectory also creates the parent TelroNex folder when it does not exist.
-                Directory.CreateDirectory(inSetupFolder);
+                try
+                {
+                    Directory.CreateDirectory(inSetupFolder);
+                }
+                catch (Exception ex2)
+                {
+                    MessageBox.Show(ex2.Message, "Setup", MessageBoxButtons.OK, MessageBoxIcon.Error);
+                    return;
+                }
             }
 
             string tempMsi = Path.Combine(inSetupFolder, msiFilename);

@@ -83,9 +83,15 @@ namespace VelroTor.Tests
         [Fact]
         public void FailuresAreShownAndInstallNothing()
         {
-            List<string> texts = Answer("OK", "OK", "OK");
+            List<string> texts = Answer("OK", "OK", "OK", "OK");
+            // A file stands where the folder is made.
+            string folder = Path.GetDirectoryName(package);
+            File.WriteAllText(folder, "");
+            Launcher.EntryPoint.Invoke(null, null);
+            string notMade = Assert.ThrowsAny<Exception>(() => Directory.CreateDirectory(folder)).Message;
+            File.Delete(folder);
             // The package is not among the resources.
-            SingleSetupHelper.Setup(new Guid(ProductCode), "Other.msi", "VelroTor", ProductName, "", Path.GetDirectoryName(package));
+            SingleSetupHelper.Setup(new Guid(ProductCode), "Other.msi", "VelroTor", ProductName, "", folder);
             // A folder stands where the package is extracted.
             Directory.CreateDirectory(package);
             Launcher.EntryPoint.Invoke(null, null);
@@ -104,7 +110,7 @@ namespace VelroTor.Tests
                 Environment.SetEnvironmentVariable("PATH", path);
             }
 
-            Assert.Equal(new[] { "Unable to get msi file VelroTor.Other.msi.", "Unable to extract msi file to temporary folder. Possible reason might be disk full or another instance of this setup is running.", notStarted }, texts);
+            Assert.Equal(new[] { notMade, "Unable to get msi file VelroTor.Other.msi.", "Unable to extract msi file to temporary folder. Possible reason might be disk full or another instance of this setup is running.", notStarted }, texts);
             Assert.False(File.Exists(record));
         }
 
