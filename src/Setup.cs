@@ -203,9 +203,9 @@ namespace VelroTor
                     Process p = Process.Start(psi);
                     p.WaitForExit();
                 }
-                catch (Exception ex2)
+                catch (Exception ex)
                 {
-                    MessageBox.Show(ex2.Message, "Setup", MessageBoxButtons.OK, MessageBoxIcon.Error);
+                    MessageBox.Show(ex.Message, "Setup", MessageBoxButtons.OK, MessageBoxIcon.Error);
                     return;
                 }
             }
@@ -217,9 +217,9 @@ namespace VelroTor
                 {
                     Directory.CreateDirectory(inSetupFolder);
                 }
-                catch (Exception ex2)
+                catch (Exception ex)
                 {
-                    MessageBox.Show(ex2.Message, "Setup", MessageBoxButtons.OK, MessageBoxIcon.Error);
+                    MessageBox.Show(ex.Message, "Setup", MessageBoxButtons.OK, MessageBoxIcon.Error);
                     return;
                 }
             }
@@ -301,9 +301,9 @@ namespace VelroTor
                 // extracted package is left in the folder afterwards.
                 p.WaitForExit();
             }
-            catch (Exception ex2)
+            catch (Exception ex)
             {
-                MessageBox.Show(ex2.Message, "Setup", MessageBoxButtons.OK, MessageBoxIcon.Error);
+                MessageBox.Show(ex.Message, "Setup", MessageBoxButtons.OK, MessageBoxIcon.Error);
                 return ;
             }
         }
