@@ -250,13 +250,13 @@ namespace VelroTor
                     {
                         // Copies in 1 MiB (1048576-byte) blocks. The loop stops on the first read
                         // shorter than a full block, including a read of zero bytes.
-                        int bytesRead = s.Read(buf, 0, 1048576);
+                        int bytesRead = s.Read(buf, 0, buf.Length);
 
                         if (f != null)
                         {
                             f.Write(buf, 0, bytesRead);
                         }
-                        if (bytesRead < 1048576)
+                        if (bytesRead < buf.Length)
                         {
                             // Closes the file before leaving the loop so msiexec can open it.
                             // Dispose in finally then acts on an already closed stream.
