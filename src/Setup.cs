@@ -269,7 +269,7 @@ namespace VelroTor
                 {
                     
                     // Any write or read exception ends setup here and the installer is not run.
-                    MessageBox.Show(string.Format("Unable to extract msi file to temporary folder. Possible reason might be disk full or another instance of this setup is running."), "Setup", MessageBoxButtons.OK, MessageBoxIcon.Error);
+                    MessageBox.Show("Unable to extract msi file to temporary folder. Possible reason might be disk full or another instance of this setup is running.", "Setup", MessageBoxButtons.OK, MessageBoxIcon.Error);
                     return;
                 }
                 finally
